@@ -11,6 +11,7 @@ using System.CodeDom.Compiler;
 using System.Windows.Forms;
 using System.Data;
 using System.Drawing;
+using WindowsFormsApplication1;
 
 
 namespace WindowsFormsApplication2
@@ -506,7 +507,7 @@ namespace WindowsFormsApplication2
                 f.WriteLine(@"\" + p + @"\SKEYID[b] = " + q.SKEYID);
                 f.WriteLine(@"\" + p + @"\SKEYIDSTATUS[l] = " + q.SKEYIDSTATUS);
                 f.WriteLine(@"\" + p + @"\SKEYTOK[b] = " + q.SKEYTOK);
-                f.WriteLine(@"\" + p + @"\SKEYTOKSTATUS[l]= " + q.SKEYTOKSTATUS);
+                f.WriteLine(@"\" + p + @"\SKEYTOKSTATUS[l] = " + q.SKEYTOKSTATUS);
                 f.WriteLine(@"\" + p + @"\TYPE[l] = " + q.TYPE);
 
                 f.Close();

@@ -13,6 +13,7 @@ namespace WindowsFormsApplication1
     {
         public String sciezka;
         public String plik;
+        public static StreamWriter bledy = new StreamWriter("bledy.txt", true) { AutoFlush = true };
         [DllImport("user32.dll")] 
         public static extern int SendMessage(IntPtr hWnd, int uMsg, int wParam, string lParam);
         [DllImport("user32.dll")] 
@@ -59,7 +60,7 @@ namespace WindowsFormsApplication1
             if (profile == null) return null;
             PemHeart pem = profile.pemInitEx();
 
-            pem.pemStorePIN(PemConstants.PinType.PIN_GENERIC,passwd);
+            pem.pemStorePIN(PemConstants.PinType.PEMPIN_UNI,passwd);
             pem.pemAuthenticateEx();
 
             return pem;
@@ -131,7 +132,7 @@ namespace WindowsFormsApplication1
                 String xmlInputPath = "c:\\test\\data\\test.txt";
                 String xmlOutputPath = "c:\\test\\result\\test.txt.xml";
 
-                PemXmlDoc xmlDoc = dsigCtx.phXmlLoadDocFile(xmlInputPath, PemConstants.XmlDocType.XML_DOC_FILE);
+                PemXmlDoc xmlDoc = dsigCtx.phXmlLoadDocFile(xmlInputPath, PemConstants.XmlDocType.AutoObject);
 
                 //added enveloping reference
                 dsigCtx.phXmlAddEnvelopingRef(xmlDoc, null);
@@ -196,7 +197,7 @@ namespace WindowsFormsApplication1
             try
             {
                 dsigCtx = PemXmlCtx.phXmlCreateCtx(pem);
-                PemXmlDoc xmlDoc = dsigCtx.phXmlLoadDocMem(xml, null, PemConstants.XmlDocType.XML_DOC_MEMORY);
+                PemXmlDoc xmlDoc = dsigCtx.phXmlLoadDocMem(xml, null, PemConstants.XmlDocType.AutoObject);
 
                 String se = textBox1.Text;
                 byte[] bytes = Encoding.UTF8.GetBytes(se);
@@ -274,15 +275,15 @@ namespace WindowsFormsApplication1
         public PemHeart InitPkcs12(string dbDir, string pkcs12file, string passwd)
         {
 
-            PemProfile profile = PemProfile.pemCreateProfile(PemConstants.ProfileType.PROF_PKCS12);
-            profile.pemSetProfileAttr(PemConstants.ProfileAttr.PROF_ATTR_NAME, "pkcs12_profile");
-            profile.pemSetProfileAttr(PemConstants.ProfileAttr.PROF_ATTR_DB_DIRECTORY, dbDir);
-            profile.pemSetProfileAttr(PemConstants.ProfileAttr.PROF_ATTR_P12_FILENAME, pkcs12file);
+            PemProfile profile = PemProfile.pemCreateProfile(PemConstants.ProfileType.PEMPROFILE_DISK);
+            profile.pemSetProfileAttr(PemConstants.ProfileAttr.PEMPROFILE_ATTR_NAME, "pkcs12_profile");
+            profile.pemSetProfileAttr(PemConstants.ProfileAttr.PEMPROFILE_ATTR_DB_DIR, dbDir);
+            profile.pemSetProfileAttr(PemConstants.ProfileAttr.PEMPROFILE_ATTR_PKCS12_FILE, pkcs12file);
             String srvURL="http://tsp2.cencert.pl/ecdsa";
             /*
             * add timestamping server
             */
-            profile.pemAddSrv(PemConstants.ServerUsage.SRV_TIMESTAMP,null,"Serwer TSA",srvURL,null, null);
+            profile.pemAddSrv(PemConstants.ServerUsage.DAT_SERVER,null,"Serwer TSA",srvURL,null, null);
             PemHeart pem = profile.pemInitEx();
 
             return pem;
