@@ -45,6 +45,24 @@ namespace Weryfikacja.Tests
             }
         }
 
+        /// <summary>Writes c:\test\data\test.txt for Form1's sign-and-verify calls, with c:\test\result beside it.</summary>
+        public void WriteTestData(byte[] data)
+        {
+            Directory.CreateDirectory(this["c:/test/result"]);
+            Directory.CreateDirectory(this["c:/test/data"]);
+            File.WriteAllBytes(this["c:/test/data/test.txt"], data);
+        }
+
+        /// <summary>What action writes to the console.</summary>
+        public static string Output(Action action)
+        {
+            TextWriter previous = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try { action(); } finally { Console.SetOut(previous); }
+            return output.ToString();
+        }
+
         public void Dispose()
         {
             Directory.SetCurrentDirectory(previous);

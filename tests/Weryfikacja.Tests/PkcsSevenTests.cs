@@ -39,10 +39,8 @@ namespace Weryfikacja.Tests
             using (var folder = new Folder())
             using (PemHeart pem = Pki.Session("signer"))
             {
-                Directory.CreateDirectory("c:/test/data");
-                Directory.CreateDirectory("c:/test/result");
-                File.WriteAllBytes("c:/test/data/test.txt", Data);
-                string output = Output(() => Form1.SignAndVerify(pem));
+                folder.WriteTestData(Data);
+                string output = Folder.Output(() => Form1.SignAndVerify(pem));
                 Assert.Contains("Subject: " + new X509Certificate2(Pki.File("signer.pem")).Subject, output);
                 Assert.Contains("Signature 0: SGN_OK", output);
                 Assert.Equal(Data, File.ReadAllBytes("c:/test/result/test.txt"));
@@ -154,15 +152,6 @@ namespace Weryfikacja.Tests
             Assert.Equal(made.SubjectName.RawData, DistinguishedName.getX500DistinguishedName(dn).RawData);
             dn.pemDeleteDN();
             cert.pemDeleteCertificate();
-        }
-
-        private static string Output(Action action)
-        {
-            TextWriter previous = Console.Out;
-            var output = new StringWriter();
-            Console.SetOut(output);
-            try { action(); } finally { Console.SetOut(previous); }
-            return output.ToString();
         }
     }
 }
