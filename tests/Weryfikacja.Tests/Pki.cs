@@ -59,11 +59,14 @@ namespace Weryfikacja.Tests
             return true;
         }
 
-        /// <summary>A session on a DISK profile holding name.p12, logged in, with the CA as root when asked.</summary>
-        public static PemHeart Session(string name, bool caAsRoot = true)
+        /// <summary>A session on a DISK profile holding name.p12, logged in, with the CA as root when asked
+        /// and a time-stamp server when given.</summary>
+        public static PemHeart Session(string name, bool caAsRoot = true, string timeStampServer = null)
         {
             PemProfile profile = PemProfile.pemCreateProfile(PemConstants.ProfileType.PEMPROFILE_DISK);
             profile.pemSetProfileAttr(PemConstants.ProfileAttr.PEMPROFILE_ATTR_PKCS12_FILE, File(name + ".p12"));
+            if (timeStampServer != null)
+                profile.pemAddSrv(PemConstants.ServerUsage.DAT_SERVER, null, "TSA", timeStampServer, null, null);
             PemHeart pem = profile.pemInitEx();
             profile.pemDeleteProfile();
             pem.pemStorePIN(PemConstants.PinType.PEMPIN_UNI, Password);
