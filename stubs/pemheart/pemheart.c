@@ -252,6 +252,8 @@ API void *pemCreateProfile(int type)
     return p;
 }
 
+static void set_attr(Profile *p, int id, int flags, const void *buf, int len);
+
 API int pemSetProfileAttr(Profile *p, int type, const void *buf, int len)
 {
     int id = type & 0x3fff, flags = type & 0xc000;
@@ -261,13 +263,18 @@ API int pemSetProfileAttr(Profile *p, int type, const void *buf, int len)
         return EPEM_API_INV_PAR;
     if (flags && (id != 5 && id != 6))
         return EPEM_API_INV_PAR;
+    set_attr(p, id, flags, buf, len);
+    return PEM_OK;
+}
+
+static void set_attr(Profile *p, int id, int flags, const void *buf, int len)
+{
     free(p->attr[id]);
     p->attr[id] = calloc(1, len + 1);
     if (len > 0)
         memcpy(p->attr[id], buf, len);
     p->attr_len[id] = len;
     p->attr_flags[id] = flags;
-    return PEM_OK;
 }
 
 API int pemAddServer(Profile *p, int usage, Dn *ca, const char *name, const char *url, const char *user,
@@ -310,12 +317,12 @@ static void profile_line(Profile *p, char *line)
     }
     if (strcmp(key, "TYPE") == 0)
         p->type = atoi(value);
-    else if (strcmp(key, "SKEYTOK") == 0) {
+    else if (strcmp(key, "SKEYTOK") == 0 || strcmp(key, "SKEYID") == 0) {
         unsigned char bytes[512];
         int n = 0;
         for (; isxdigit((unsigned char)value[0]) && isxdigit((unsigned char)value[1]) && n < 512; value += 2)
             bytes[n++] = (unsigned char)(hex_value(value[0]) * 16 + hex_value(value[1]));
-        pemSetProfileAttr(p, 5, bytes, n);
+        set_attr(p, strcmp(key, "SKEYTOK") == 0 ? ATTR_SKEY_TOK : ATTR_KEY_ID, 0, bytes, n);
     } else {
         static const struct { const char *key; int id; } keys[] = {
             {"DB", 2}, {"DBTYPE", 17}, {"PKCS11LIBRARY", 3}, {"PKCS12FILE", ATTR_PKCS12_FILE}};
@@ -384,6 +391,7 @@ static void ctx_free(Ctx *c)
     free(c->pin_dec);
     EVP_PKEY_free(c->key);
     X509_free(c->cert);
+    token_release(c->token);
     sk_X509_pop_free(c->pool, X509_free);
     sk_X509_pop_free(c->roots, X509_free);
     sk_X509_pop_free(c->tsl, X509_free);
@@ -422,6 +430,8 @@ API int pemCloneCtx(Ctx *c, void **clone)
         EVP_PKEY_up_ref(n->key);
     if (n->cert)
         X509_up_ref(n->cert);
+    if (n->token)
+        n->token->refs++;
     n->pool = X509_chain_up_ref(c->pool);
     n->roots = X509_chain_up_ref(c->roots);
     n->tsl = X509_chain_up_ref(c->tsl);
@@ -475,7 +485,7 @@ API int pemAuthenticateEx(Ctx *c, int mode)
     if (!IS(c, K_CTX))
         return EPEM_API_INV_PAR;
     if (c->profile.type == PROF_PKCS11)
-        return EPEM_TOKEN;
+        return token_login(c);
     if ((rc = read_file((char *)c->profile.attr[ATTR_PKCS12_FILE], &data, &len)) != PEM_OK)
         return rc;
     p = data;

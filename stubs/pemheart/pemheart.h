@@ -4,6 +4,7 @@
 
 #include <openssl/cms.h>
 #include <openssl/x509.h>
+#include <libp11.h>
 
 /* Status codes: 0 success; above 10 errors. */
 #define PEM_OK 0
@@ -22,7 +23,8 @@ enum { K_PROFILE = 0x70686b01, K_CTX, K_CERT, K_DN, K_MSG, K_SIG, K_XMLCTX, K_XM
 
 /* Profile types, attributes, PIN types, work modes, server usages. */
 enum { PROF_DISK = 1, PROF_PKCS11 = 5, PROF_MEMORY = 7 };
-enum { ATTR_NAME = 0, ATTR_PKCS12_FILE = 9, ATTR_MAX = 18 };
+/* ATTR_KEY_ID: a registered profile's SKEYID (the card's key id), which pemSetProfileAttr does not set. */
+enum { ATTR_NAME = 0, ATTR_PKCS11_LIB = 3, ATTR_KEY_ID = 4, ATTR_SKEY_TOK = 5, ATTR_PKCS12_FILE = 9, ATTR_MAX = 18 };
 enum { PIN_SGN = 1, PIN_DEC = 2, PIN_UNI = 4 };
 enum { MSG_ENCRYPT = 1, MSG_SIGN = 2, MSG_ADD_TIME_STAMP = 0x40 };
 enum { DAT_SERVER = 3 };
@@ -54,6 +56,14 @@ typedef struct {
     int server_count;
 } Profile;
 
+/* The card of a PKCS11 profile (token.c), held by every session and clone that uses its key. */
+struct token {
+    PKCS11_CTX *ctx;
+    PKCS11_SLOT *slots;
+    unsigned int nslots;
+    int loaded, refs;
+};
+
 typedef struct {
     int kind;
     Profile profile;
@@ -63,6 +73,7 @@ typedef struct {
     STACK_OF(X509) *pool, *roots, *tsl;
     STACK_OF(X509_CRL) *crls;
     int options[MAX_OPTIONS];
+    struct token *token; /* the card the key lives on, or NULL */
 } Ctx;
 
 typedef struct {
@@ -86,6 +97,10 @@ void *out_buffer(const void *data, int len);
 int ctx_has_key(Ctx *ctx);
 SigInfo *msg_add_sig(Ctx *c, MsgInfo *mi, X509 *signer, STACK_OF(X509) *extra, int sig_ok, int digest_only,
                      int time_stamps);
+
+/* token.c: a PKCS11 profile's login on its card, and the release of a session's hold on it */
+int token_login(Ctx *ctx);
+void token_release(struct token *t);
 
 /* tsa.c: a time-stamp token over the SHA-256 of data, from the session's DAT_SERVER */
 int time_stamp_token(Ctx *ctx, const unsigned char *data, int len, unsigned char **token, int *token_len);

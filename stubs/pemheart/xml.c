@@ -369,6 +369,56 @@ static int add_references(XmlCtx *c, XmlDoc *doc, xmlNodePtr sig, const char *xp
     return PEM_OK;
 }
 
+/* The exclusive C14N of the signature's SignedInfo (xmlFree it): its length, or -1. */
+static int signed_info_c14n(xmlDocPtr doc, xmlNodePtr sig, xmlChar **c14n)
+{
+    xmlXPathContextPtr xpath = xmlXPathNewContext(doc);
+    xmlXPathObjectPtr nodes;
+    int len;
+    xpath->node = xmlSecFindChild(sig, xmlSecNodeSignedInfo, DSIG);
+    nodes = xmlXPathEvalExpression(BAD_CAST "(.//. | .//@* | .//namespace::*)", xpath);
+    len = nodes ? xmlC14NDocDumpMemory(doc, nodes->nodesetval, XML_C14N_EXCLUSIVE_1_0, NULL, 0, c14n) : -1;
+    xmlXPathFreeObject(nodes);
+    xmlXPathFreeContext(xpath);
+    return len;
+}
+
+/* xmlsec sees no private part in a card's key and won't sign with it: it signs with a key of the same kind
+ * made for the purpose, and then the card's key signs SignedInfo again into SignatureValue. */
+static int card_sign(xmlDocPtr doc, xmlNodePtr sig, EVP_PKEY *key)
+{
+    EVP_MD_CTX *md = EVP_MD_CTX_new();
+    xmlChar *c14n = NULL;
+    unsigned char *value = NULL;
+    char *text;
+    size_t len = 0;
+    int c14n_len = signed_info_c14n(doc, sig, &c14n);
+    int ok = c14n_len >= 0 && EVP_DigestSignInit(md, NULL, EVP_sha256(), NULL, key) == 1 &&
+             EVP_DigestSign(md, NULL, &len, c14n, c14n_len) == 1 && (value = OPENSSL_malloc(len)) != NULL &&
+             EVP_DigestSign(md, value, &len, c14n, c14n_len) == 1;
+    if (ok && EVP_PKEY_base_id(key) == EVP_PKEY_EC) {
+        /* XML-DSig keeps an ECDSA signature as r || s */
+        const unsigned char *p = value;
+        ECDSA_SIG *es = d2i_ECDSA_SIG(NULL, &p, (long)len);
+        int half = (EVP_PKEY_get_bits(key) + 7) / 8;
+        unsigned char *rs = OPENSSL_malloc(2 * half);
+        ok = es != NULL && BN_bn2binpad(ECDSA_SIG_get0_r(es), rs, half) == half &&
+             BN_bn2binpad(ECDSA_SIG_get0_s(es), rs + half, half) == half;
+        ECDSA_SIG_free(es);
+        OPENSSL_free(value);
+        value = rs;
+        len = 2 * half;
+    }
+    if (ok) {
+        xmlNodeSetContent(xmlSecFindChild(sig, xmlSecNodeSignatureValue, DSIG), BAD_CAST(text = base64(value, (int)len)));
+        free(text);
+    }
+    OPENSSL_free(value);
+    xmlFree(c14n);
+    EVP_MD_CTX_free(md);
+    return ok ? PEM_OK : EPEM_CRYPTO;
+}
+
 API int phXmlSign(Ctx *pem, XmlCtx *c, XmlDoc *doc, const char *xpointer, int add_time_stamp)
 {
     XmlRef *r;
@@ -405,11 +455,16 @@ API int phXmlSign(Ctx *pem, XmlCtx *c, XmlDoc *doc, const char *xpointer, int ad
     drop_blank_text(sig->children);
 
     dsig = xmlSecDSigCtxCreate(NULL);
-    EVP_PKEY_up_ref(pem->key);
-    dsig->signKey = xml_key(pem->key);
+    if (pem->token != NULL)
+        dsig->signKey = xml_key(EVP_PKEY_base_id(pem->key) == EVP_PKEY_EC ? EVP_PKEY_Q_keygen(NULL, NULL, "EC", "P-256")
+                                                                          : EVP_PKEY_Q_keygen(NULL, NULL, "RSA", (size_t)1024));
+    else if (EVP_PKEY_up_ref(pem->key))
+        dsig->signKey = xml_key(pem->key);
     signing = c;
     if (dsig->signKey == NULL || xmlSecDSigCtxSign(dsig, sig) < 0)
         rc = EPEM_CRYPTO;
+    else if (pem->token != NULL)
+        rc = card_sign(c->result, sig, pem->key);
     signing = NULL;
     xmlSecDSigCtxDestroy(dsig);
 
@@ -536,17 +591,13 @@ static void object_content(xmlDocPtr doc, xmlNodePtr sig, unsigned char **conten
  * (xmlsec stops at the first reference that fails). */
 static int signed_info_ok(xmlDocPtr doc, xmlNodePtr sig, X509 *signer)
 {
-    xmlXPathContextPtr xpath = xmlXPathNewContext(doc);
-    xmlXPathObjectPtr nodes;
     xmlChar *c14n = NULL;
     EVP_MD_CTX *md = EVP_MD_CTX_new();
     EVP_PKEY *key = X509_get0_pubkey(signer);
     unsigned char *value, *der = NULL;
     int value_len, der_len = 0, c14n_len, ok = 0;
-    xpath->node = xmlSecFindChild(sig, xmlSecNodeSignedInfo, DSIG);
-    nodes = xmlXPathEvalExpression(BAD_CAST "(.//. | .//@* | .//namespace::*)", xpath);
     value = node_base64(xmlSecFindChild(sig, xmlSecNodeSignatureValue, DSIG), &value_len);
-    c14n_len = nodes && value ? xmlC14NDocDumpMemory(doc, nodes->nodesetval, XML_C14N_EXCLUSIVE_1_0, NULL, 0, &c14n) : -1;
+    c14n_len = value ? signed_info_c14n(doc, sig, &c14n) : -1;
     if (c14n_len >= 0 && EVP_PKEY_base_id(key) == EVP_PKEY_EC) {
         /* XML-DSig keeps an ECDSA signature as r || s; OpenSSL wants it in DER */
         ECDSA_SIG *es = ECDSA_SIG_new();
@@ -564,8 +615,6 @@ static int signed_info_ok(xmlDocPtr doc, xmlNodePtr sig, X509 *signer)
     xmlFree(c14n);
     xmlFree(value);
     EVP_MD_CTX_free(md);
-    xmlXPathFreeObject(nodes);
-    xmlXPathFreeContext(xpath);
     return ok;
 }
 

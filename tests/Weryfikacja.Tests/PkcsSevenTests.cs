@@ -1,9 +1,11 @@
 using System;
+using System.Data;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using PemHeartCSharp;
 using WindowsFormsApplication1;
+using WindowsFormsApplication2;
 using Xunit;
 using static PemHeartCSharp.PemConstants;
 
@@ -64,6 +66,41 @@ namespace Weryfikacja.Tests
                     var wrong = Assert.Throws<PemException>(() => Form1.InitPkcs12("moj", "złe"));
                     Assert.Equal(102, wrong.m_errCode);
                     Assert.Contains("Niepoprawny PIN", wrong.Message);
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("PEMHEART_PROFILES", null);
+                }
+            }
+        }
+
+        [Fact]
+        public void CardProfileWrittenByFormDaneSignsWithTheCard()
+        {
+            Pki.Card("Karta testowa", "1234", "4B6C7563");
+            using (var folder = new Folder())
+            {
+                Directory.CreateDirectory("profiles");
+                Environment.SetEnvironmentVariable("PEMHEART_PROFILES", folder["profiles"]);
+                try
+                {
+                    DataTable keys = new DataTable();
+                    keys.Columns.Add("Id_User");
+                    keys.Columns.Add("Token");
+                    keys.Rows.Add("4B6C7563", "Karta testowa");
+                    string file = folder["profiles/karta.ini"];
+                    Assert.True(FormDane.ZapiszPlikProfilu(FormDane.StworzPlikProfilu(Pki.CardModule, keys.Rows[0], file), file));
+                    using (PemHeart pem = Form1.InitPkcs12("karta", "1234"))
+                    {
+                        pem.pemInstallRoot(Pki.File("ca.pem"));
+                        pem.pemUnprotectMessageMem(pem.pemProtectMessageMem(false, false, false, Data), out MsgInfo info);
+                        Assert.Equal(VerifyStatus.SGN_OK, Pki.Status(info).Item1);
+                        Assert.Equal(File.ReadAllBytes(Pki.File("signer.der")),
+                            SignedCertificate.getX509Certificate(info.pemGetMessageSignature(0).pemGetSenderCertificate()).RawData);
+                        folder.WriteTestData(Data);
+                        Assert.Contains("Signature 0: SGN_OK", Folder.Output(() => Form1.SignAndVerifyXmlEnveloping(pem)));
+                    }
+                    Assert.Equal(102, Assert.Throws<PemException>(() => Form1.InitPkcs12("karta", "4321")).m_errCode);
                 }
                 finally
                 {

@@ -11,19 +11,22 @@ namespace Weryfikacja.Tests
     {
         public const string Password = "tajne hasło";
         public const string SignerCN = "Zażółć Gęślą Jaźń";
+        public const string CardModule = "/usr/lib/softhsm/libsofthsm2.so";
         public static readonly string Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "weryfikacja-pki-" + Guid.NewGuid().ToString("N"))).FullName;
         private static readonly bool made = Make();
 
         public static string File(string name) => Path.Combine(Dir, name);
 
-        private static void OpenSsl(string args)
+        private static void OpenSsl(string args) => Run("openssl", args);
+
+        private static void Run(string program, string args)
         {
-            var start = new ProcessStartInfo("openssl", args) { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardError = true };
+            var start = new ProcessStartInfo(program, args) { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardError = true };
             using (var p = Process.Start(start))
             {
                 string error = p.StandardError.ReadToEnd();
                 p.WaitForExit();
-                if (p.ExitCode != 0) throw new InvalidOperationException("openssl " + args + ": " + error);
+                if (p.ExitCode != 0) throw new InvalidOperationException(program + " " + args + ": " + error);
             }
         }
 
@@ -57,6 +60,20 @@ namespace Weryfikacja.Tests
                 + "</TrustServiceProvider></TrustServiceProviderList></TrustServiceStatusList>");
             System.IO.File.WriteAllText(File("empty-tsl.xml"), "<TrustServiceStatusList xmlns=\"http://uri.etsi.org/02231/v2#\"/>");
             return true;
+        }
+
+        /// <summary>A SoftHSM token, the card, in this run's folder: labelled label, with the signer's key and
+        /// certificate under the key id (hex). SOFTHSM2_CONF names its folder from here on.</summary>
+        public static void Card(string label, string pin, string keyId)
+        {
+            Directory.CreateDirectory(File("tokens"));
+            System.IO.File.WriteAllText(File("softhsm2.conf"), "directories.tokendir = " + File("tokens") + "\nobjectstore.backend = file\n");
+            Environment.SetEnvironmentVariable("SOFTHSM2_CONF", File("softhsm2.conf"));
+            Run("softhsm2-util", "--init-token --free --label \"" + label + "\" --pin " + pin + " --so-pin " + pin);
+            Run("softhsm2-util", "--import signer.key --token \"" + label + "\" --label podpis --id " + keyId + " --pin " + pin);
+            OpenSsl("x509 -in signer.pem -outform DER -out signer.der");
+            Run("pkcs11-tool", "--module " + CardModule + " --token-label \"" + label + "\" --login --pin " + pin
+                + " --write-object signer.der --type cert --id " + keyId + " --label podpis");
         }
 
         /// <summary>A session on a DISK profile holding name.p12, logged in, with the CA as root when asked
