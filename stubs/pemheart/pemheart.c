@@ -252,7 +252,15 @@ API void *pemCreateProfile(int type)
     return p;
 }
 
-static void set_attr(Profile *p, int id, int flags, const void *buf, int len);
+static void set_attr(Profile *p, int id, int flags, const void *buf, int len)
+{
+    free(p->attr[id]);
+    p->attr[id] = calloc(1, len + 1);
+    if (len > 0)
+        memcpy(p->attr[id], buf, len);
+    p->attr_len[id] = len;
+    p->attr_flags[id] = flags;
+}
 
 API int pemSetProfileAttr(Profile *p, int type, const void *buf, int len)
 {
@@ -265,16 +273,6 @@ API int pemSetProfileAttr(Profile *p, int type, const void *buf, int len)
         return EPEM_API_INV_PAR;
     set_attr(p, id, flags, buf, len);
     return PEM_OK;
-}
-
-static void set_attr(Profile *p, int id, int flags, const void *buf, int len)
-{
-    free(p->attr[id]);
-    p->attr[id] = calloc(1, len + 1);
-    if (len > 0)
-        memcpy(p->attr[id], buf, len);
-    p->attr_len[id] = len;
-    p->attr_flags[id] = flags;
 }
 
 API int pemAddServer(Profile *p, int usage, Dn *ca, const char *name, const char *url, const char *user,

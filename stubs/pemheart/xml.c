@@ -458,8 +458,10 @@ API int phXmlSign(Ctx *pem, XmlCtx *c, XmlDoc *doc, const char *xpointer, int ad
     if (pem->token != NULL)
         dsig->signKey = xml_key(EVP_PKEY_base_id(pem->key) == EVP_PKEY_EC ? EVP_PKEY_Q_keygen(NULL, NULL, "EC", "P-256")
                                                                           : EVP_PKEY_Q_keygen(NULL, NULL, "RSA", (size_t)1024));
-    else if (EVP_PKEY_up_ref(pem->key))
+    else {
+        EVP_PKEY_up_ref(pem->key);
         dsig->signKey = xml_key(pem->key);
+    }
     signing = c;
     if (dsig->signKey == NULL || xmlSecDSigCtxSign(dsig, sig) < 0)
         rc = EPEM_CRYPTO;
