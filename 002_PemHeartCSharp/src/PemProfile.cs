@@ -198,17 +198,18 @@ public class PemProfile
         // With no CA certificate, cdnPtr stays IntPtr.Zero and the server is added for all CAs.
         if (caCrt != null)
         {
-            status = PemImports.pemGetCopyOfIssuerDn(caCrt.CrtPtr, out cdnPtr);
+            byte[] caDn = SignedCertificate.getX509Certificate(caCrt).SubjectName.RawData;
+            status = PemImports.pemAllocateDnFromMem(caDn, caDn.Length, out cdnPtr);
             if (status > 10)
             {
-                throw new PemException(status, "pemGetCopyOfIssuerDn");
+                throw new PemException(status, "pemAllocateDnFromMem");
             }
         }
 
         status = PemImports.pemAddServer(this.pemProfilePtr, (int) srvUsage, cdnPtr, srvName, srvUrl, srvUser, srvPass);
         if (caCrt != null)
         {
-            // The issuer DN copy is released whether or not pemAddServer succeeded. The release
+            // The CA's DN copy is released whether or not pemAddServer succeeded. The release
             // status is ignored, so the pemAddServer status below is what gets reported.
             PemImports.pemDeleteObject(cdnPtr);
         }
