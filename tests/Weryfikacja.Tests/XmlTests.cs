@@ -39,13 +39,16 @@ namespace Weryfikacja.Tests
                 File.Copy(Pki.File("signer.p12"), folder["dir/rsa_2048_user_01.pfx"]);
                 File.Copy(Pki.File("tsl.xml"), folder["dir/rsa_2048_user_01/EU.xml"]);
                 File.Copy(Pki.File("empty-tsl.xml"), folder["dir/rsa_2048_user_01/PL.xml"]);
-                File.WriteAllBytes(folder["dane.xml"], SignEnveloped(pem, Document));
+                Directory.CreateDirectory(folder["xml"]);
+                string signed = Encoding.UTF8.GetString(SignEnveloped(pem, Document.Replace("</n:b>", "</n:b>\n")));
+                File.WriteAllText(folder["xml/dane.xml"], signed);
 
-                Assert.True(folder.RunProgram("dir dane.xml", () => File.Exists(folder["dane.txt"]) && File.ReadAllText(folder["dane.txt"]).Split('\n').Length > 3));
+                Assert.True(folder.RunProgram("dir xml/dane.xml", () => File.Exists(folder["error.txt"]) && File.ReadAllText(folder["error.txt"]).EndsWith("\n1\n")));
+                Assert.Equal(signed + "\n1\n", File.ReadAllText(folder["error.txt"]));
                 var signer = new X509Certificate2(Pki.File("signer.pem"));
                 string expected = Pki.SignerCN + Environment.NewLine + signer.NotBefore.ToString("yyyy-MM-dd") + Environment.NewLine
                     + signer.NotAfter.ToString("yyyy-MM-dd") + Environment.NewLine;
-                Assert.Equal(expected, File.ReadAllText(folder["dane.txt"], Encoding.GetEncoding("Windows-1250")));
+                Assert.Equal(expected, File.ReadAllText(folder["xml/dane.txt"], Encoding.GetEncoding("Windows-1250")));
             }
         }
 

@@ -27,7 +27,6 @@ namespace WindowsFormsApplication1
         public Form1()
         {
             InitializeComponent();
-            String line;
             String[] args = Environment.GetCommandLineArgs();
             System.IO.StreamWriter file2 = 
                 new System.IO.StreamWriter("except.log");
@@ -42,10 +41,7 @@ namespace WindowsFormsApplication1
                 System.IO.StreamReader file =
                     new System.IO.StreamReader(plik);
                 textBox1.Clear();
-                while ((line = file.ReadLine()) != null)
-                {
-                    textBox1.Text = textBox1.Text + line;
-                }
+                textBox1.Text = file.ReadToEnd();
                 file.Close();
             }
             this.textBox2.Text = "Proszę czekać. Sprawdzanie certyfikatu";
@@ -237,7 +233,7 @@ namespace WindowsFormsApplication1
                             {
                                 nawa = d2[1];
                                 StreamWriter file2 = 
-                                    new StreamWriter(plik.Replace("xml", "txt"),false,Encoding.GetEncoding("Windows-1250"));
+                                    new StreamWriter(Path.ChangeExtension(plik, "txt"),false,Encoding.GetEncoding("Windows-1250"));
                                 file2.Write(nawa + Environment.NewLine);
                                 file2.Write(certificate2.NotBefore.ToString("yyyy-MM-dd")+Environment.NewLine);
                                 file2.Write(certificate2.NotAfter.ToString("yyyy-MM-dd") + Environment.NewLine);
@@ -260,7 +256,7 @@ namespace WindowsFormsApplication1
             }
             catch (Exception ex)
             {
-                Console.WriteLine("Exception: " + ex.ToString());
+                textBox2.Text = "Exception: " + ex.Message;
 
             }
             finally
@@ -321,7 +317,7 @@ namespace WindowsFormsApplication1
             catch (Exception ex)
             {
                 file3.WriteLine(ex.ToString());
-                Console.WriteLine(ex.ToString());
+                textBox2.Text = "Exception: " + ex.Message;
             }
             finally
             {
