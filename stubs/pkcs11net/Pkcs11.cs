@@ -127,7 +127,7 @@ namespace Net.Sf.Pkcs11
         }
     }
 
-    public class Session
+    public class Session : System.IDisposable
     {
         private readonly ISession session;
 
@@ -156,6 +156,11 @@ namespace Net.Sf.Pkcs11
         public void FindObjectsFinal()
         {
             session.FindObjectsFinal();
+        }
+
+        public void Dispose()
+        {
+            session.Dispose();
         }
     }
 }

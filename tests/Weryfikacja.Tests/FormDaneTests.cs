@@ -59,6 +59,7 @@ namespace Weryfikacja.Tests
                 Assert.True(FormDane.ZapiszPlikProfilu(made, file));
 
                 Profil read = FormDane.WczytajPlikProfilu(file);
+                Assert.True(FormDane.ZapiszPlikProfilu(read, file));
                 Assert.Equal(file, read.profilfile);
                 Assert.Equal("Kluc", read.keyid);
                 Assert.Equal("Karta 1", read.token);

@@ -421,7 +421,7 @@ namespace WindowsFormsApplication2
             List<string> lista = new List<string>();
             try
             {
-                StreamReader f = new StreamReader(filename);
+                using StreamReader f = new StreamReader(filename);
                 string p = System.IO.Path.GetFileNameWithoutExtension(filename);
 
                 String s;
@@ -563,7 +563,7 @@ namespace WindowsFormsApplication2
                 int cnt = slotList.GetLength(0);
                 Form1.bledy.WriteLine(slotList.GetLength(0).ToString());
                 P11Object[] o = null;
-                label = slotList[0].Token.TokenInfo.Label;
+                if (cnt > 0 && slotList[0].Token != null) label = slotList[0].Token.TokenInfo.Label;
                 
                 for (int j = 0; j < cnt; j++)
                 {
@@ -575,7 +575,7 @@ namespace WindowsFormsApplication2
                         Token token = slotList[j].Token;
                         TokenInfo ti = token.TokenInfo;
 
-                        Net.Sf.Pkcs11.Session session = token.OpenSession(false);
+                        using Net.Sf.Pkcs11.Session session = token.OpenSession(false);
 
                         session.FindObjectsInit(null);
                         P11Attribute[] p = new P11Attribute[1];
