@@ -198,12 +198,7 @@ public class PemProfile
         // With no CA certificate, cdnPtr stays IntPtr.Zero and the server is added for all CAs.
         if (caCrt != null)
         {
-            byte[] caDn = SignedCertificate.getX509Certificate(caCrt).SubjectName.RawData;
-            status = PemImports.pemAllocateDnFromMem(caDn, caDn.Length, out cdnPtr);
-            if (status > 10)
-            {
-                throw new PemException(status, "pemAllocateDnFromMem");
-            }
+            cdnPtr = DistinguishedName.getDistinguishedName(SignedCertificate.getX509Certificate(caCrt).SubjectName).DnPtr;
         }
 
         status = PemImports.pemAddServer(this.pemProfilePtr, (int) srvUsage, cdnPtr, srvName, srvUrl, srvUser, srvPass);
