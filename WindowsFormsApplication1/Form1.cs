@@ -179,13 +179,13 @@ namespace WindowsFormsApplication1
 
         public void SignAndVerifyXmlEnveloped(PemHeart pem)
         {
-            String strela = "<n:a xmlns:n='http://enigma.com.pl/test'>\r\n" +
+            String xmlString = "<n:a xmlns:n='http://enigma.com.pl/test'>\r\n" +
             "                                <n:b>123</n:b>\r\n" +
             "                                <n:c>456</n:c>\r\n" +
             "                                <n:d></n:d>\r\n" +
             "                            </n:a>";
 
-            byte[] xml = System.Text.Encoding.UTF8.GetBytes(strela);
+            byte[] xml = System.Text.Encoding.UTF8.GetBytes(xmlString);
 
             MsgInfo msgInfo = null;
             PemXmlCtx dsigCtx = null;
@@ -195,12 +195,11 @@ namespace WindowsFormsApplication1
                 dsigCtx = PemXmlCtx.phXmlCreateCtx(pem);
                 PemXmlDoc xmlDoc = dsigCtx.phXmlLoadDocMem(xml, null, PemConstants.XmlDocType.AutoObject);
 
-                String se = textBox1.Text;
-                byte[] bytes = Encoding.UTF8.GetBytes(se);
+                String dokument = textBox1.Text;
+                byte[] bytes = Encoding.UTF8.GetBytes(dokument);
 
-                string ss = System.Text.Encoding.UTF8.GetString(bytes);
-                file.WriteLine(ss);
-                byte[] muxp = pem.pemUnprotectMessageMem(bytes, out msgInfo);
+                file.WriteLine(dokument);
+                pem.pemUnprotectMessageMem(bytes, out msgInfo);
                 int sigCount = msgInfo.pemGetMessageSignatureCount();
                 file.WriteLine(sigCount);
                 if (sigCount > 0)
@@ -224,17 +223,17 @@ namespace WindowsFormsApplication1
                         String s = certificate.Subject;
                         String[] details = s.Split(new char[] { ',' });
 
-                        String nawa = string.Empty;
+                        String nazwa = string.Empty;
 
                         foreach (String d in details)
                         {
                             String[] d2 = d.Split(new char[] { '=' });
                             if (d2[0].Trim() == "CN")
                             {
-                                nawa = d2[1];
+                                nazwa = d2[1];
                                 StreamWriter file2 = 
                                     new StreamWriter(Path.ChangeExtension(plik, "txt"),false,Encoding.GetEncoding("Windows-1250"));
-                                file2.Write(nawa + Environment.NewLine);
+                                file2.Write(nazwa + Environment.NewLine);
                                 file2.Write(certificate2.NotBefore.ToString("yyyy-MM-dd")+Environment.NewLine);
                                 file2.Write(certificate2.NotAfter.ToString("yyyy-MM-dd") + Environment.NewLine);
                                 file2.Close();
@@ -243,7 +242,7 @@ namespace WindowsFormsApplication1
                         }
 
                         textBox2.Clear();
-                        textBox2.Text=textBox2.Text + nawa + Environment.NewLine;
+                        textBox2.Text=textBox2.Text + nazwa + Environment.NewLine;
                         textBox2.Text += certificate.Issuer;
                         textBox2.Text = textBox2.Text + "Signature " + i + ": " + signatureStatus + ", " + signQual + ", " + signError;
 
@@ -298,11 +297,11 @@ namespace WindowsFormsApplication1
                 file3.WriteLine(pem);
                 if (pem == null) return;
                 file3.WriteLine(sciezka);
-                String polskaTsl=sciezka + "\\rsa_2048_user_01\\EU.xml";
-                String angielskaTsl=sciezka + "\\rsa_2048_user_01\\PL.xml";
-                file3.WriteLine(polskaTsl);
+                String unijnaTsl=sciezka + "\\rsa_2048_user_01\\EU.xml";
+                String polskaTsl=sciezka + "\\rsa_2048_user_01\\PL.xml";
+                file3.WriteLine(unijnaTsl);
+                pem.pemInstallTsl(unijnaTsl);
                 pem.pemInstallTsl(polskaTsl);
-                pem.pemInstallTsl(angielskaTsl);
                 file3.WriteLine("pemInstallTsl");
                 for (int i = 0; i < 1; i++)
                 {
@@ -354,7 +353,6 @@ namespace WindowsFormsApplication1
         
         private void ZapiszDane()
         {
-            Callback cb = new Callback(EnumChildGetValue); 
             IntPtr hWnd = (IntPtr)FindWindow("Lanvilia JBPlus", null);
             SendMessage(hWnd, WM_USER110, 0, "This is the new Text!!!");
         }
