@@ -30,11 +30,11 @@ public class PemProfile
     public static PemProfile pemCreateProfile(PemConstants.ProfileType profType)
     {
         // The native call returns a pointer, not a status, so a null handle is the only failure
-        // signal. Code 20 is passed to PemException here.
+        // signal. EPEM_API_INV_PAR is passed to PemException here.
         IntPtr ptr = PemImports.pemCreateProfile((int) profType);
         if (ptr == IntPtr.Zero)
         {
-            throw new PemException(20, "pemCreateProfile");
+            throw new PemException((int)PemConstants.PemError.EPEM_API_INV_PAR, "pemCreateProfile");
         }
 
         return new PemProfile(ptr);
@@ -99,7 +99,7 @@ public class PemProfile
         }
 
         int status = PemImports.pemDeleteObject(this.pemProfilePtr);
-        if (status > 10)
+        if (status > (int)PemConstants.PemError.PEM_LAST_WARN)
         {
             throw new PemException(status, "pemDeleteProfile");
         }
@@ -119,7 +119,7 @@ public class PemProfile
         // On success the new session does not take ownership of this profile, and pemDeleteProfile
         // is still a separate call.
         int status = PemImports.pemInitEx(out ptr, pemProfilePtr);
-        if (status > 10)
+        if (status > (int)PemConstants.PemError.PEM_LAST_WARN)
         {
             throw new PemException(status, "pemInitEx");
         }
@@ -137,7 +137,7 @@ public class PemProfile
         // appended. A null value throws from Encoding.GetBytes before any native call.
         byte[] valueBuff = Encoding.UTF8.GetBytes(value);
         int status = PemImports.pemSetProfileAttr(this.pemProfilePtr, (int) type, valueBuff, valueBuff.Length);
-        if (status > 10)
+        if (status > (int)PemConstants.PemError.PEM_LAST_WARN)
         {
             throw new PemException(status, "pemSetProfileAttr");
         }
@@ -151,7 +151,7 @@ public class PemProfile
     {
         // Passes a null buffer with length 0 to set the attribute without a value.
         int status = PemImports.pemSetProfileAttr(this.pemProfilePtr, (int) type, null, 0);
-        if (status > 10)
+        if (status > (int)PemConstants.PemError.PEM_LAST_WARN)
         {
             throw new PemException(status, "pemSetProfileAttr");
         }
@@ -176,7 +176,7 @@ public class PemProfile
             status = PemImports.pemSetProfileAttr(this.pemProfilePtr, (int) type, value, value.Length);
         }
 
-        if (status > 10)
+        if (status > (int)PemConstants.PemError.PEM_LAST_WARN)
         {
             throw new PemException(status, "pemSetProfileAttr");
         }
@@ -208,7 +208,7 @@ public class PemProfile
             // status is ignored, so the pemAddServer status below is what gets reported.
             PemImports.pemDeleteObject(cdnPtr);
         }
-        if (status > 10)
+        if (status > (int)PemConstants.PemError.PEM_LAST_WARN)
         {
             throw new PemException(status, "pemAddServer");
         }

@@ -8,7 +8,7 @@ public class PemUtil
     internal static string pemErrorText(IntPtr pemCtx, int errCode)
     {
         // The context may be IntPtr.Zero for errors raised without a session.
-        IntPtr ptrMsg = PemImports.pemErrorText((pemCtx), errCode);
+        IntPtr ptrMsg = PemImports.pemErrorText(pemCtx, errCode);
         if (ptrMsg == IntPtr.Zero)
         {
             return "Nieznany kod błędu";
@@ -20,7 +20,7 @@ public class PemUtil
     internal static void pemDeleteBuffer(IntPtr buff, int len)
     {
         int status = PemImports.pemDeleteBuffer(buff, len);
-        if (status > 10)
+        if (status > (int)PemConstants.PemError.PEM_LAST_WARN)
         {
             throw new PemException(status, "pemDeleteBuffer");
         }
@@ -34,7 +34,7 @@ public class PemUtil
     public static void pemCreateDB(string dir)
     {
         int status = PemImports.pemCreateDB(dir);
-        if (status > 10)
+        if (status > (int)PemConstants.PemError.PEM_LAST_WARN)
         {
             throw new PemException(status, "pemCreateDB");
         }

@@ -34,7 +34,7 @@ public class PemXmlCtx
     {
         IntPtr ptr = IntPtr.Zero;
         int status = PemImports.phXmlCreateCtx(out ptr);
-        if (status > 10)
+        if (status > (int)PemConstants.PemError.PEM_LAST_WARN)
         {
             throw new PemException(status, "phXmlCreateCtx");
         }
@@ -75,7 +75,7 @@ public class PemXmlCtx
             status = PemImports.phXmlLoadDocMem(xmlCtxPtr, inMem, inMem.Length, inFileName, (int) docType, out ptr);
         }
 
-        if (status > 10)
+        if (status > (int)PemConstants.PemError.PEM_LAST_WARN)
         {
             throw new PemException(status, "phXmlLoadDocMem");
         }
@@ -102,7 +102,7 @@ public class PemXmlCtx
     {
         IntPtr ptr = IntPtr.Zero;
         int status = PemImports.phXmlLoadDocFile(xmlCtxPtr, inFile, (int) docType, out ptr);
-        if (status > 10)
+        if (status > (int)PemConstants.PemError.PEM_LAST_WARN)
         {
             throw new PemException(status, "phXmlLoadDocFile");
         }
@@ -132,7 +132,7 @@ public class PemXmlCtx
     {
         IntPtr  reference = IntPtr.Zero;
         int status = PemImports.phXmlAddEnvelopingRef(doc.XmlDocPtr, uri, out reference);
-        if (status > 10)
+        if (status > (int)PemConstants.PemError.PEM_LAST_WARN)
         {
             throw new PemException(status, "phXmlAddEnvelopingRef");
         }
@@ -156,7 +156,7 @@ public class PemXmlCtx
     {
         IntPtr  reference = IntPtr.Zero;
         int status = PemImports.phXmlAddDetachedRef(doc.XmlDocPtr, uri, out reference);
-        if (status > 10)
+        if (status > (int)PemConstants.PemError.PEM_LAST_WARN)
         {
             throw new PemException(status, "phXmlAddDetachedRef");
         }
@@ -180,7 +180,7 @@ public class PemXmlCtx
     {
         IntPtr  reference = IntPtr.Zero;
         int status = PemImports.phXmlAddEnvelopedRef(doc.XmlDocPtr, uri, out reference);
-        if (status > 10)
+        if (status > (int)PemConstants.PemError.PEM_LAST_WARN)
         {
             throw new PemException(status, "phXmlAddEnvelopedRef");
         }
@@ -218,7 +218,7 @@ public class PemXmlCtx
         {
             status = PemImports.phXmlSign(pemCtx.PemCtxPtr, xmlCtxPtr, ptrDoc, null, addTimeStamp);
         }
-        if (status > 10)
+        if (status > (int)PemConstants.PemError.PEM_LAST_WARN)
         {
             throw new PemException(status, "phXmlSign");
         }
@@ -237,7 +237,7 @@ public class PemXmlCtx
         IntPtr outMem = IntPtr.Zero;
         int outMemLen = 0;
         int status = PemImports.phXmlSaveMem(xmlCtxPtr, out outMem, out outMemLen);
-        if (status > 10)
+        if (status > (int)PemConstants.PemError.PEM_LAST_WARN)
         {
             throw new PemException(status, "phXmlSaveMem");
         }
@@ -258,7 +258,7 @@ public class PemXmlCtx
     public void phXmlSaveFile(string outXmlFile)
     {
         int status = PemImports.phXmlSaveFile(xmlCtxPtr, outXmlFile);
-        if (status > 10)
+        if (status > (int)PemConstants.PemError.PEM_LAST_WARN)
         {
             throw new PemException(status, "phXmlSaveFile");
         }
@@ -275,7 +275,7 @@ public class PemXmlCtx
             return;
         }
         int status = PemImports.phXmlFreeCtx(xmlCtxPtr);
-        if (status > 10)
+        if (status > (int)PemConstants.PemError.PEM_LAST_WARN)
         {
             throw new PemException(status, "phXmlFreeCtx");
         }

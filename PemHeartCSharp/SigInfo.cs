@@ -33,7 +33,7 @@ namespace PemHeartCSharp
         {
             int sta = 0, que = 0, res = 0;
             int retCode = PemImports.pemSignatureStatus(sigInfoPtr, out sta, out que, out res);
-            if (retCode > 10)
+            if (retCode > (int)PemConstants.PemError.PEM_LAST_WARN)
             {
                 throw new PemException(retCode, "pemSignatureStatus");
             }
@@ -50,7 +50,7 @@ namespace PemHeartCSharp
         {
             IntPtr ptrOutDn;
             int retCode = PemImports.pemGetSenderDN(sigInfoPtr, out ptrOutDn);
-            if (retCode > 10)
+            if (retCode > (int)PemConstants.PemError.PEM_LAST_WARN)
             {
                 throw new PemException(retCode, "pemGetSenderDN");
             }
@@ -65,7 +65,7 @@ namespace PemHeartCSharp
         {
             IntPtr ptrOutCrt;
             int retCode = PemImports.pemGetSenderCertificate(sigInfoPtr, out ptrOutCrt);
-            if (retCode > 10)
+            if (retCode > (int)PemConstants.PemError.PEM_LAST_WARN)
             {
                 throw new PemException(retCode, "pemGetSenderCertificate");
             }
@@ -80,7 +80,7 @@ namespace PemHeartCSharp
         {
             int count = 0;
             int retCode = PemImports.pemGetSignatureTimeStampCount(sigInfoPtr, out count);
-            if (retCode > 10)
+            if (retCode > (int)PemConstants.PemError.PEM_LAST_WARN)
             {
                 throw new PemException(retCode, "pemGetSignatureTimeStampCount");
             }

@@ -31,7 +31,7 @@ namespace PemHeartCSharp
             byte[] rawCertData = crt.GetRawCertData();
             IntPtr ptrCrt = IntPtr.Zero;
             int retCode = PemImports.pemAllocateCertFromMem(rawCertData, rawCertData.Length, out ptrCrt);
-            if (retCode > 10)
+            if (retCode > (int)PemConstants.PemError.PEM_LAST_WARN)
             {
                 throw new PemException(retCode, "pemAllocateCertFromMem");
             }
@@ -51,7 +51,7 @@ namespace PemHeartCSharp
         public SignedCertificate(byte[] crtMem)
         {
             int retCode = PemImports.pemAllocateCertFromMem(crtMem, crtMem.Length, out this.crtPtr);
-            if (retCode > 10)
+            if (retCode > (int)PemConstants.PemError.PEM_LAST_WARN)
             {
                 throw new PemException(retCode, "pemAllocateCertFromMem");
             }
@@ -79,7 +79,7 @@ namespace PemHeartCSharp
                 return;
             }
             int retCode = PemImports.pemDeleteObject(this.crtPtr);
-            if (retCode > 10)
+            if (retCode > (int)PemConstants.PemError.PEM_LAST_WARN)
             {
                 throw new PemException(retCode, "pemDeleteCertificate");
             }
@@ -97,7 +97,7 @@ namespace PemHeartCSharp
             IntPtr ptrOutMem;
             int outMemLen;
             int retCode = PemImports.pemGetCrtMem(crtPtr, out ptrOutMem, out outMemLen);
-            if (retCode > 10)
+            if (retCode > (int)PemConstants.PemError.PEM_LAST_WARN)
             {
                 throw new PemException(retCode, "pemGetCrtMem");
             }
