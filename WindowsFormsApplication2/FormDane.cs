@@ -142,9 +142,7 @@ namespace WindowsFormsApplication2
         {
             string parameters = "";
             string b;
-            int i = 0;
             int j;
-            char[] hex = new char[2];
             StringReader sr = new StringReader(s);
             while ((j = sr.Read()) != -1)
             {
@@ -153,7 +151,6 @@ namespace WindowsFormsApplication2
                 b = b + (char)sr.Read();
                 j = Int32.Parse(b, System.Globalization.NumberStyles.HexNumber);
                 parameters = parameters + (char)j;
-                i += 2;
             }
             return parameters;
         }
@@ -162,13 +159,10 @@ namespace WindowsFormsApplication2
         {
             string parameters = "";
             string b;
-            int i = 0;
             int j;
-            char[] hex = new char[2];
             StringReader sr = new StringReader(s);
             while ((j = sr.Read()) != -1)
             {
-                b = "";
                 b = j.ToString("X");
                 parameters += b;
             }
@@ -236,12 +230,10 @@ namespace WindowsFormsApplication2
             table.Columns.Add("Rola");
             table.Columns.Add("Nazwa");
 
-            string dir = plikini;
-
-            if (System.IO.File.Exists(dir))
+            if (System.IO.File.Exists(plikini))
             {
 
-                StreamReader f = new StreamReader(dir, Encoding.GetEncoding("Windows-1250"));
+                StreamReader f = new StreamReader(plikini, Encoding.GetEncoding("Windows-1250"));
 
 
                 String s;
